@@ -472,7 +472,7 @@ namespace Alnoza.Warden
                 using (ServiceController controller = new ServiceController("3389wardenAgent"))
                 {
                     status = controller.Status;
-                    text = DescribeStatus(controller.Status) + "(启动类型: " + controller.StartType + ")";
+                    text = DescribeStatus(controller.Status) + "(启动类型: " + DescribeStartType(controller) + ")";
                     return true;
                 }
             }
@@ -483,6 +483,15 @@ namespace Alnoza.Warden
                 text = ex is InvalidOperationException ? "未安装" : ex.Message;
                 return false;
             }
+        }
+
+        /// <summary>
+        /// StartType is read in its own method: a runtime that lacks the property (Mono) then
+        /// fails this call inside the caller's try block, not the whole caller.
+        /// </summary>
+        private static string DescribeStartType(ServiceController controller)
+        {
+            return controller.StartType.ToString();
         }
 
         private static string DescribeStatus(ServiceControllerStatus status)
