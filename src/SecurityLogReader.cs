@@ -391,9 +391,9 @@ namespace Alnoza.Warden
                 var item = ParseLegacyEntry(entry);
                 if (item == null) { dropped++; continue; }
                 item.Time = entry.TimeGenerated;
-                // The legacy reader has no record ID here, so 0 marks the record as unnumbered and
-                // MaxRecordId is left untouched.
-                item.RecordId = 0;
+                // The entry's index is its record number, so the engine's de-duplication by record
+                // number also holds here; MaxRecordId is left untouched.
+                item.RecordId = entry.Index;
 
                 if (!filter.Accept(item)) { dropped++; continue; }
                 list.Add(item);

@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Alnoza.Warden.Tests
+{
+    /// <summary>
+    /// The tests run under stubs/host.sh: Mono's registry and Security log are the stand-ins',
+    /// and audit-failures and schtasks.exe are on PATH.
+    /// </summary>
+    internal static class TestHost
+    {
+        /// <summary>No config, state or status file, an empty Security log, both switches on.</summary>
+        public static void Reset()
+        {
+            foreach (string f in new[] { ProductInfo.ConfigFile, ProductInfo.StateFile, ProductInfo.StatusFile })
+            {
+                if (File.Exists(f)) File.Delete(f);
+            }
+            new EventLog("Security").Clear();
+            string error;
+            Assert.True(RemoteDesktop.SetDeny(false, out error), error);
+            Assert.True(RemoteDesktop.SetListener(true, out error), error);
+            RemoteDesktop.DeleteRecoveryTask();
+        }
+
+        /// <summary>Failed logons written by the logon-auditing stand-in.</summary>
+        public static void AuditFailures(int count, string source = "198.51.100.7")
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("audit-failures", count + " administrator " + source);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        public static GuardConfig Config(int threshold)
+        {
+            GuardConfig c = GuardConfig.CreateDefault();
+            c.Monitor.Threshold = threshold;
+            return c;
+        }
+    }
+}
