@@ -50,6 +50,7 @@ namespace Alnoza.Warden
         private int _lastDisableMinutes;
         private int _lastIncidentCount;
         private DateTime _lastIncidentAt = DateTime.MinValue;
+        private DateTime _lastAttackMailAt = DateTime.MinValue;
 
         // UI 线程读取 Status / State 的快照
         public GuardConfig Config { get { lock (_sync) return _config; } }
@@ -376,9 +377,13 @@ namespace Alnoza.Warden
                 _status.PolicyName = _policyName;
             }
 
-            // Below the threshold nothing changes. The status fields above are still refreshed for
-            // the UI.
-            if (incident.Count < _threshold) return;
+            // Below the threshold nothing is switched off; at most an early-warning mail goes out.
+            // The status fields above are still refreshed for the UI.
+            if (incident.Count < _threshold)
+            {
+                if (incident.Count > 0) SendAttackMail(incident, now);
+                return;
+            }
 
             // 当前已处于"关闭"状态 -> 是否延长
             if (_lockedUntil > now)
@@ -567,6 +572,26 @@ namespace Alnoza.Warden
             {
                 Log("告警邮件发送失败: " + r.Error, true);
                 SetMailResult("触发告警发送失败: " + r.Error, DateTime.Now);
+            }
+        }
+
+        /// <summary>检测到攻击但尚未达到阈值时的预警邮件, 每个统计窗口最多一封。</summary>
+        private void SendAttackMail(List<FailedLogon> incident, DateTime now)
+        {
+            if (_config.Email == null || !_config.Email.Enabled || !_config.Email.NotifyOnAttack) return;
+            if ((now - _lastAttackMailAt).TotalSeconds < _windowSeconds) return;
+            _lastAttackMailAt = now;
+
+            MailResult r = EmailSender.SendAttackNotice(_config, Environment.MachineName, incident, _threshold, _windowSeconds);
+            if (r.Success)
+            {
+                Log("攻击预警邮件已发送至: " + _config.Email.ToText, false);
+                SetMailResult("攻击预警已发送成功 -> " + _config.Email.ToText, now);
+            }
+            else
+            {
+                Log("攻击预警邮件发送失败: " + r.Error, true);
+                SetMailResult("攻击预警发送失败: " + r.Error, now);
             }
         }
 
