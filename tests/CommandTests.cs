@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace Alnoza.Warden.Tests
@@ -9,6 +11,65 @@ namespace Alnoza.Warden.Tests
         {
             Assert.Equal(0, ServiceHost.Main(new[] { "--help" }));
             Assert.Equal(2, ServiceHost.Main(new[] { "--no-such-command" }));
+        }
+
+        [Fact]
+        public void ForceDisableLocksUntilForceEnableAndIfExpiredLeavesAnUnexpiredLock()
+        {
+            TestHost.Reset();
+            string output;
+
+            Assert.Equal(0, TestHost.Run(out output, "--force-disable", "5"));
+            Assert.True(RemoteDesktop.IsDenied());
+            Assert.False(RemoteDesktop.IsListenerEnabled());
+            GuardStateFile state = GuardStateFile.Load();
+            Assert.True(state.DisabledByGuard);
+            Assert.Equal(5, state.DisableMinutes);
+            Assert.True(RemoteDesktop.RecoveryTaskExists());
+
+            Assert.Equal(0, TestHost.Run(out output, "--force-enable", "--if-expired"));
+            Assert.True(RemoteDesktop.IsDenied());
+            Assert.True(GuardStateFile.Load().DisabledByGuard);
+
+            TestHost.Run(out output, "--force-enable");
+            Assert.Contains("已重新开启远程桌面连接功能", output);
+            Assert.False(RemoteDesktop.IsDenied());
+            Assert.True(RemoteDesktop.IsListenerEnabled());
+            Assert.False(GuardStateFile.Load().DisabledByGuard);
+            Assert.False(RemoteDesktop.RecoveryTaskExists());
+        }
+
+        [Fact]
+        public void StatusShowsTheLicenceAndTheLockAndDiagnoseSavesItsReport()
+        {
+            TestHost.Reset();
+            GuardStateFile state = new GuardStateFile();
+            state.DisabledByGuard = true;
+            state.DisabledAt = DateTime.Now;
+            state.DisabledUntil = DateTime.Now.AddMinutes(30);
+            state.LastTriggerReason = "窗口 5 分钟内失败 6 次";
+            state.Save();
+            string output;
+
+            Assert.Equal(0, TestHost.Run(out output, "--status"));
+            Assert.Contains("【授权信息】", output);
+            Assert.Contains("机器码    : " + MachineCode.Get(), output);
+            Assert.Contains("授权状态  : 试用版", output);
+            Assert.Contains("【临时关闭状态】", output);
+            Assert.Contains("窗口 5 分钟内失败 6 次", output);
+
+            Assert.Equal(0, TestHost.Run(out output, "--diagnose"));
+            string marker = "诊断报告已保存: ";
+            string path = output.Substring(output.IndexOf(marker, StringComparison.Ordinal) + marker.Length).Trim();
+            Assert.StartsWith(ProductInfo.IncidentLogDir, path);
+            Assert.Contains("是否处于临时关闭: 是", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void InstallStopsAtThePlatformCheckHere()
+        {
+            Assert.False(PlatformCheck.Inspect().Supported);
+            Assert.Equal(6, ServiceHost.Main(new[] { "--install" }));
         }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Alnoza.Warden.Tests
@@ -16,6 +19,40 @@ namespace Alnoza.Warden.Tests
             Assert.Equal(3, engine.Status.FailuresInWindow);
             Assert.False(engine.IsLockedNow);
             Assert.False(RemoteDesktop.IsDenied());
+        }
+
+        [Fact]
+        public void PastTheThresholdRemoteDesktopIsSwitchedOffAndARestartAfterTheTimeRestoresIt()
+        {
+            TestHost.Reset();
+            TestHost.AuditFailures(6);
+            GuardEngine engine = new GuardEngine(TestHost.Config(5));
+
+            engine.Tick();
+
+            Assert.True(engine.IsLockedNow);
+            Assert.True(RemoteDesktop.IsDenied());
+            Assert.False(RemoteDesktop.IsListenerEnabled());
+            GuardStateFile state = GuardStateFile.Load();
+            Assert.True(state.DisabledByGuard);
+            Assert.True(state.ChangedRdpValue);
+            Assert.True(state.ChangedListener);
+            Assert.Equal("protecting", GuardStatus.Load().State);
+            Assert.True(RemoteDesktop.RecoveryTaskExists());
+            string snapshot = Directory.GetFiles(ProductInfo.IncidentLogDir, "incident-*.json").Single();
+            var failures = Json.AsList(Json.AsMap(Json.Parse(File.ReadAllText(snapshot)))["failures"]);
+            Assert.Equal(6, failures.Count);
+
+            // The service comes back after the restore time, with the attack long past.
+            state.DisabledUntil = DateTime.Now.AddMinutes(-1);
+            state.Save();
+            TestHost.ClearSecurityLog();
+            new GuardEngine(TestHost.Config(5)).Tick();
+
+            Assert.False(RemoteDesktop.IsDenied());
+            Assert.True(RemoteDesktop.IsListenerEnabled());
+            Assert.False(GuardStateFile.Load().DisabledByGuard);
+            Assert.False(RemoteDesktop.RecoveryTaskExists());
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Alnoza.Warden.Tests
@@ -23,6 +24,62 @@ namespace Alnoza.Warden.Tests
                 Assert.Contains("198.51.100.7", mail);
                 Assert.False(engine.IsLockedNow);
                 Assert.StartsWith("攻击预警已发送成功", engine.Status.LastMailTestResult);
+            }
+        }
+
+        [Fact]
+        public void AlertMailListsTheSourceAndEveryFailure()
+        {
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                TestHost.Reset();
+                TestHost.AuditFailures(6, "203.0.113.9");
+                GuardEngine engine = new GuardEngine(smtp.MailConfig(5));
+
+                engine.Tick();
+
+                string mail = Assert.Single(smtp.Messages);
+                Assert.Contains("【安全告警】", mail);
+                Assert.Contains("<td>203.0.113.9</td><td>6</td>", mail);
+                Assert.Equal(6, Regex.Matches(mail, "<td>4625</td>").Count);
+                Assert.StartsWith("触发告警已发送成功", engine.Status.LastMailTestResult);
+            }
+        }
+
+        [Fact]
+        public void TestMailFindsThePlainServerAndWritesTheModeBack()
+        {
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                GuardConfig config = smtp.MailConfig(5);
+                config.Email.Encryption = "Auto";
+                string applied;
+
+                MailResult result = EmailSender.SendTest(config, out applied);
+
+                Assert.True(result.Success, result.Error + result.Diagnostics);
+                Assert.Equal("None", config.Email.Encryption);
+                Assert.Equal(smtp.Port, config.Email.SmtpPort);
+                Assert.False(config.Email.EnableSsl);
+                Assert.Equal("不加密 / 端口 " + smtp.Port, applied);
+                Assert.Contains("【3389门卫】邮件配置测试成功", Assert.Single(smtp.Messages));
+            }
+        }
+
+        [Fact]
+        public void AMissingRecipientIsRefusedBeforeAnyConnection()
+        {
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                GuardConfig config = smtp.MailConfig(5);
+                config.Email.To.Clear();
+                string applied;
+
+                MailResult result = EmailSender.SendTest(config, out applied);
+
+                Assert.False(result.Success);
+                Assert.Equal("未配置收件人邮箱", result.Error);
+                Assert.Equal(0, smtp.Connections);
             }
         }
 

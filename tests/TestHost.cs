@@ -10,18 +10,42 @@ namespace Alnoza.Warden.Tests
     /// </summary>
     internal static class TestHost
     {
-        /// <summary>No config, state or status file, an empty Security log, both switches on.</summary>
+        /// <summary>No config, state, status or incident file, an empty Security log, both switches on.</summary>
         public static void Reset()
         {
             foreach (string f in new[] { ProductInfo.ConfigFile, ProductInfo.StateFile, ProductInfo.StatusFile })
             {
                 if (File.Exists(f)) File.Delete(f);
             }
-            new EventLog("Security").Clear();
+            if (Directory.Exists(ProductInfo.IncidentLogDir))
+            {
+                foreach (string f in Directory.GetFiles(ProductInfo.IncidentLogDir, "incident-*.json")) File.Delete(f);
+            }
+            ClearSecurityLog();
             string error;
             Assert.True(RemoteDesktop.SetDeny(false, out error), error);
             Assert.True(RemoteDesktop.SetListener(true, out error), error);
             RemoteDesktop.DeleteRecoveryTask();
+        }
+
+        public static void ClearSecurityLog()
+        {
+            new EventLog("Security").Clear();
+        }
+
+        /// <summary>Runs the program's own command line in a process of its own; gives the exit code.</summary>
+        public static int Run(out string output, params string[] args)
+        {
+            string exe = Path.Combine(ProductInfo.AppDir, "3389wardenService.exe");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args));
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (Process p = Process.Start(psi))
+            {
+                output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
         }
 
         /// <summary>Failed logons written by the logon-auditing stand-in.</summary>
