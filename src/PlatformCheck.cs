@@ -58,7 +58,6 @@ namespace Alnoza.Warden
             sb.AppendLine("  操作系统  : " + r.OsText + (Environment.Is64BitOperatingSystem ? " (64 位)" : " (32 位)"));
             sb.AppendLine("  .NET      : " + r.FrameworkVersion);
             sb.Append("  检查结果  : " + (r.Supported ? "满足运行要求" : "不满足运行要求 —— " + r.Problem));
-            if (!string.IsNullOrEmpty(r.Warning)) sb.Append(Environment.NewLine + "  提示      : " + r.Warning);
             r.Summary = sb.ToString();
             return r;
         }
