@@ -94,7 +94,9 @@ namespace Alnoza.Warden
             }
             catch (Exception ex)
             {
+                // An unreadable record must not pass for a machine that has none.
                 AppLog.Warn("读取试用记录失败: " + ex.Message);
+                return Tampered(info, "无法读取试用记录(" + ex.Message + "), 防护功能已停用");
             }
 
             if (start == null && check == null)
