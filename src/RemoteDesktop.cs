@@ -573,7 +573,8 @@ namespace Alnoza.Warden {
                     return false;
                 }
 
-                // 计划任务需要本地时间
+                // 计划任务需要本地时间, 且只精确到分钟: 向上取整到整分钟, 任务不会早于到期时间运行
+                dueTime = dueTime.AddTicks((TimeSpan.TicksPerMinute - dueTime.Ticks % TimeSpan.TicksPerMinute) % TimeSpan.TicksPerMinute);
                 string st = dueTime.ToString("HH:mm", CultureInfo.InvariantCulture);
                 string sd = dueTime.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Alnoza.Warden.Tests
@@ -25,7 +27,10 @@ namespace Alnoza.Warden.Tests
             GuardStateFile state = GuardStateFile.Load();
             Assert.True(state.DisabledByGuard);
             Assert.Equal(5, state.DisableMinutes);
-            Assert.True(RemoteDesktop.RecoveryTaskExists());
+            // Task Scheduler keeps whole minutes; the task must not be due before the lock ends.
+            string query = TestHost.Tool("schtasks.exe", "/Query /TN 3389warden_AutoRecover");
+            DateTime due = DateTime.ParseExact(Regex.Match(query, @"\d{4}/\d\d/\d\d \d\d:\d\d").Value, "yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture);
+            Assert.InRange(due, state.DisabledUntil, state.DisabledUntil.AddMinutes(1));
 
             Assert.Equal(0, TestHost.Run(out output, "--force-enable", "--if-expired"));
             Assert.True(RemoteDesktop.IsDenied());

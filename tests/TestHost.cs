@@ -51,14 +51,21 @@ namespace Alnoza.Warden.Tests
         /// <summary>Failed logons written by the logon-auditing stand-in.</summary>
         public static void AuditFailures(int count, string source = "198.51.100.7")
         {
-            ProcessStartInfo psi = new ProcessStartInfo("audit-failures", count + " administrator " + source);
+            Tool("audit-failures", count + " administrator " + source);
+        }
+
+        /// <summary>Runs a stand-in command from PATH that must succeed; gives its output.</summary>
+        public static string Tool(string file, string args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             using (Process p = Process.Start(psi))
             {
-                p.StandardOutput.ReadToEnd();
+                string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 Assert.Equal(0, p.ExitCode);
+                return output;
             }
         }
 
