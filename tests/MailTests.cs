@@ -67,6 +67,30 @@ namespace Alnoza.Warden.Tests
         }
 
         [Fact]
+        public void ConnectionTestFailsWithNoServerAndFindsThePlainOne()
+        {
+            GuardConfig config;
+            int port;
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                config = smtp.MailConfig(5);
+                config.Email.Encryption = "Auto";
+
+                MailResult result = EmailSender.TestConnection(config);
+
+                Assert.True(result.Success, result.Error + result.Diagnostics);
+                Assert.Equal("None", config.Email.Encryption);
+                Assert.False(config.Email.EnableSsl);
+                port = smtp.Port;
+            }
+
+            // The listener is gone: nothing answers on its port any more.
+            config.Email.Encryption = "Auto";
+            Assert.False(EmailSender.TestConnection(config).Success);
+            Assert.Equal(port, config.Email.SmtpPort);
+        }
+
+        [Fact]
         public void AMissingRecipientIsRefusedBeforeAnyConnection()
         {
             using (SmtpListener smtp = new SmtpListener())
