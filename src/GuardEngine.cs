@@ -579,6 +579,8 @@ namespace Alnoza.Warden
         private void SendAttackMail(List<FailedLogon> incident, DateTime now)
         {
             if (_config.Email == null || !_config.Email.Enabled || !_config.Email.NotifyOnAttack) return;
+            // 临时关闭期间不发预警: 此时只剩引发关闭的失败记录在逐条移出窗口
+            if (_lockedUntil > now) return;
             if ((now - _lastAttackMailAt).TotalSeconds < _windowSeconds) return;
             _lastAttackMailAt = now;
 

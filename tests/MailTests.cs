@@ -28,6 +28,27 @@ namespace Alnoza.Warden.Tests
         }
 
         [Fact]
+        public void NoEarlyWarningWhileLockedWhenTheFailuresFallBelowTheThreshold()
+        {
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                TestHost.Reset();
+                GuardConfig config = smtp.MailConfig(5);
+                config.Email.NotifyOnAttack = true;
+                TestHost.AuditFailures(6);
+                GuardEngine engine = new GuardEngine(config);
+                engine.Tick();
+
+                // The policy changes during the lock, so the same failures are now below its threshold.
+                config.Monitor.Threshold = 10;
+                engine.Tick();
+
+                Assert.True(engine.IsLockedNow);
+                Assert.Contains("【安全告警】", Assert.Single(smtp.Messages));
+            }
+        }
+
+        [Fact]
         public void AlertMailListsTheSourceAndEveryFailure()
         {
             using (SmtpListener smtp = new SmtpListener())
