@@ -27,6 +27,7 @@ namespace Alnoza.Warden.Tests
             GuardStateFile state = GuardStateFile.Load();
             Assert.True(state.DisabledByGuard);
             Assert.Equal(5, state.DisableMinutes);
+            Assert.True(RemoteDesktop.RecoveryTaskExists());
             // Task Scheduler keeps whole minutes; the task must not be due before the lock ends.
             string query = TestHost.Tool("schtasks.exe", "/Query /TN 3389warden_AutoRecover");
             DateTime due = DateTime.ParseExact(Regex.Match(query, @"\d{4}/\d\d/\d\d \d\d:\d\d").Value, "yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture);
