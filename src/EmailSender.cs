@@ -496,16 +496,13 @@ namespace Alnoza.Warden
                     }
                     catch (SmtpException ex)
                     {
-                        // 客户端不被允许、要求先 STARTTLS, 或没有服务器应答(连不上、超时、服务器不支持
-                        // STARTTLS 时为 GeneralFailure): 当前组合不可用。
-                        if (ex.StatusCode == SmtpStatusCode.ClientNotPermitted
-                            || ex.StatusCode == SmtpStatusCode.MustIssueStartTlsFirst
-                            || ex.StatusCode == SmtpStatusCode.GeneralFailure)
+                        // 只有收件人被拒是服务器对探针的应答, 视为连接与认证可用; 其它 SMTP 错误(连不上、
+                        // 超时、认证失败、要求先 STARTTLS、服务器不支持 STARTTLS 等): 当前组合不可用。
+                        if (!(ex is SmtpFailedRecipientException))
                         {
                             attempt.Error = Flatten(ex);
                             return attempt;
                         }
-                        // 其它 SMTP 错误是服务器的应答(如收件人被拒), 视为连接可用。
                         attempt.Success = true;
                         return attempt;
                     }

@@ -683,6 +683,9 @@ namespace Alnoza.Warden
             // assuming it was reopened.
             if (!ls.Detected) return;
             if (!ls.Listening) return; // 仍未恢复, 维持现状
+            // A port that listens while the switches are still off means the lock never took
+            // effect, not that someone reopened remote desktop; the lock and its state are kept.
+            if (!RemoteDesktop.IsEnabled()) return;
 
             // 向前滚 "暂不再自动关闭" 的抑制期. 管理员/系统刚恢复了 RDP, 不要马上又被顶掉
             int suppressMin = _config != null && _config.Response != null ? Math.Max(1, _config.Response.ManualRecoverySuppressMinutes) : 30;

@@ -109,7 +109,7 @@ namespace Alnoza.Warden
                     GuardConfig cfg = GuardConfig.Load(ProductInfo.ConfigFile);
                     string detail;
                     RemoteDesktop.Restore(st, cfg, out detail);
-                    // The state is cleared whatever the result of Restore, as in ForceEnable.
+                    // The state is cleared whatever the result of Restore.
                     GuardStateFile.Clear();
                     AppLog.Info("服务停止前的恢复结果: " + detail);
                 }

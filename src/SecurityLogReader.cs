@@ -331,12 +331,12 @@ namespace Alnoza.Warden
             catch { return null; }
         }
 
-        /// <summary>空值转为空串, 其余去掉首尾空白</summary>
+        /// <summary>空值与 "-" 占位符转为空串, 其余去掉首尾空白</summary>
         private static string CleanPlaceholder(string value)
         {
             if (string.IsNullOrEmpty(value)) return "";
             string v = value.Trim();
-            return v;
+            return v == "-" ? "" : v;
         }
 
         private static int ToInt(string value)
@@ -398,6 +398,7 @@ namespace Alnoza.Warden
                 if (!filter.Accept(item)) { dropped++; continue; }
                 list.Add(item);
             }
+            log.Dispose();
             list.Reverse();
             result.FilteredOut = dropped;
             return list;
@@ -427,30 +428,30 @@ namespace Alnoza.Warden
                     string val = kv[1].Trim();
                     string k = key.ToLowerInvariant();
 
-                    // 账户名: 取首个不含 "安全" 的账户名字段
+                    // 账户名: 取最后一个不含 "安全" 的账户名字段
                     if (k.Contains("账户名") || k.Contains("account name"))
                     {
-                        // The message lists more than one account-name field. Names whose key
-                        // contains "安全" are skipped, and only the first remaining one is kept.
-                        if (!k.Contains("安全") && string.IsNullOrEmpty(item.UserName))
+                        // The message lists the subject's account before the account whose logon
+                        // failed. Names whose key contains "安全" are skipped, and the last
+                        // remaining one is kept.
+                        if (!k.Contains("安全"))
                             item.UserName = val;
                         continue;
                     }
-                    // Only the first domain field is kept, for the same reason as the account
-                    // name.
-                    if (k.Contains("域") || k == "domain")
+                    // The last domain field is kept, for the same reason as the account name.
+                    if (k.Contains("域") || k.Contains("domain"))
                     {
-                        if (string.IsNullOrEmpty(item.Domain)) item.Domain = val;
+                        item.Domain = val;
                         continue;
                     }
                     if (k.Contains("源网络地址") || k.Contains("source network address"))
                     {
-                        item.SourceIp = val;
+                        item.SourceIp = CleanPlaceholder(val);
                         continue;
                     }
                     if (k.Contains("源工作站") || k.Contains("source workstation"))
                     {
-                        item.Workstation = val;
+                        item.Workstation = CleanPlaceholder(val);
                         continue;
                     }
                     if (k.Contains("登录类型") || k.Contains("logon type"))

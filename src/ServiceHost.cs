@@ -480,11 +480,11 @@ namespace Alnoza.Warden
             {
                 reportPath = Path.Combine(Path.GetTempPath(), "3389warden-diagnose.txt");
                 try { File.WriteAllText(reportPath, report.ToString(), Encoding.UTF8); }
-                catch { AppLog.Warn("写出诊断报告失败: " + ex.Message); }
+                catch { AppLog.Warn("写出诊断报告失败: " + ex.Message); reportPath = null; }
             }
 
             Console.WriteLine(report.ToString());
-            Console.WriteLine("诊断报告已保存: " + reportPath);
+            Console.WriteLine(reportPath != null ? "诊断报告已保存: " + reportPath : "诊断报告保存失败, 详见日志");
             PauseIfInteractive();
             return 0;
         }
@@ -526,9 +526,9 @@ namespace Alnoza.Warden
             Console.WriteLine(ok ? "恢复完成: " : "恢复存在未完成项: ");
             Console.WriteLine("  " + detail);
 
-            // The state is cleared even when the restore was only partial (ok is false). After
-            // that, a later --if-expired run or the service will no longer retry the restore.
-            GuardStateFile.Clear();
+            // The state is cleared only when the restore is complete. After a partial restore (ok
+            // is false) it keeps the original values, so the service can retry the restore.
+            if (ok) GuardStateFile.Clear();
             AppLog.Info("命令行执行 --force-enable 完成: " + detail);
             return ok ? 0 : 1;
         }

@@ -1,6 +1,7 @@
 // Stand-in for Windows logon auditing: writes N failed-logon events (4625, FailureAudit) into the
 // Security log that stubs/host.sh points Mono at, each a message of "字段名: 值" lines as the
-// program's legacy reader parses them (account, domain, source address, logon type 10, status,
+// program's legacy reader parses them (the subject, this machine's account, before the account
+// whose logon failed, as Windows writes it; domain, source address, logon type 10, status,
 // sub-status).
 // Usage: audit-failures <count> [account] [source address]
 using System;
@@ -28,6 +29,9 @@ class AuditFailures
         for (int i = 0; i < count; i++)
         {
             string message = "帐户登录失败。\n"
+                + "使用者:\n"
+                + "账户名: " + Environment.MachineName + "$\n"
+                + "账户域: WORKGROUP\n"
                 + "登录失败的帐户:\n"
                 + "账户名: " + account + "\n"
                 + "账户域: WORKGROUP\n"

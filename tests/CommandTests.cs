@@ -37,11 +37,13 @@ namespace Alnoza.Warden.Tests
             Assert.True(RemoteDesktop.IsDenied());
             Assert.True(GuardStateFile.Load().DisabledByGuard);
 
-            TestHost.Run(out output, "--force-enable");
+            // Restarting TermService fails here, so the restore is partial and its record stays
+            // for a retry.
+            Assert.Equal(1, TestHost.Run(out output, "--force-enable"));
             Assert.Contains("已重新开启远程桌面连接功能", output);
             Assert.False(RemoteDesktop.IsDenied());
             Assert.True(RemoteDesktop.IsListenerEnabled());
-            Assert.False(GuardStateFile.Load().DisabledByGuard);
+            Assert.True(GuardStateFile.Load().DisabledByGuard);
             Assert.False(RemoteDesktop.RecoveryTaskExists());
         }
 

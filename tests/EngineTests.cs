@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Alnoza.Warden.Tests
@@ -53,6 +56,40 @@ namespace Alnoza.Warden.Tests
             Assert.True(RemoteDesktop.IsListenerEnabled());
             Assert.False(GuardStateFile.Load().DisabledByGuard);
             Assert.False(RemoteDesktop.RecoveryTaskExists());
+        }
+
+        [Fact]
+        public void APortThatStillListensAfterTheLockIsNotTakenForAManualReopen()
+        {
+            TestHost.Reset();
+            // A remote desktop service that ignores both switches: its port stays open.
+            TcpListener service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            SetPort(((IPEndPoint)service.LocalEndpoint).Port);
+            try
+            {
+                TestHost.AuditFailures(6);
+                GuardEngine engine = new GuardEngine(TestHost.Config(5));
+
+                engine.Tick();
+                engine.Tick();
+
+                Assert.True(engine.IsLockedNow);
+                Assert.True(GuardStateFile.Load().DisabledByGuard);
+            }
+            finally
+            {
+                service.Stop();
+                SetPort(3389);
+            }
+        }
+
+        private static void SetPort(int port)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RemoteDesktop.ListenerKeyPath, true))
+            {
+                key.SetValue("PortNumber", port, RegistryValueKind.DWord);
+            }
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Alnoza.Warden.Tests
         }
 
         [Fact]
-        public void ConnectionTestFailsWithNoServerAndFindsThePlainOne()
+        public void ConnectionTestFailsWithARefusedLoginOrNoServerAndFindsThePlainOne()
         {
             GuardConfig config;
             int port;
@@ -103,6 +103,12 @@ namespace Alnoza.Warden.Tests
                 Assert.Equal("None", config.Email.Encryption);
                 Assert.False(config.Email.EnableSsl);
                 port = smtp.Port;
+
+                // The server answers, but turns the login down.
+                smtp.RefuseLogin = true;
+                config.Email.UserName = "warden";
+                Assert.False(EmailSender.TestConnection(config).Success);
+                config.Email.UserName = "";
             }
 
             // The listener is gone: nothing answers on its port any more.

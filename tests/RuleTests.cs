@@ -79,6 +79,18 @@ namespace Alnoza.Warden.Tests
         }
 
         [Fact]
+        public void TheLogReaderTakesTheAccountWhoseLogonFailedAndNoDashAsSource()
+        {
+            TestHost.Reset();
+            TestHost.AuditFailures(1, "-");
+
+            FailedLogon record = Assert.Single(SecurityLogReader.Scan(DateTime.Now.AddMinutes(-1), new LogonFilter(), 10).Records);
+
+            Assert.Equal("administrator", record.UserName);
+            Assert.Equal("", record.SourceIp);
+        }
+
+        [Fact]
         public void RestoreUndoesOnlyWhatTheStateSaysWasChanged()
         {
             TestHost.Reset();

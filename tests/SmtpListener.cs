@@ -10,13 +10,16 @@ namespace Alnoza.Warden.Tests
 {
     /// <summary>
     /// A plain SMTP server on 127.0.0.1 for the mail tests: it takes every message, refuses
-    /// STARTTLS, and keeps each message as its headers and decoded body.
+    /// STARTTLS, and keeps each message as its headers and decoded body. With RefuseLogin it
+    /// offers AUTH and turns every login down.
     /// </summary>
     internal sealed class SmtpListener : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly List<string> _messages = new List<string>();
         private int _connections;
+
+        public volatile bool RefuseLogin;
 
         public SmtpListener()
         {
@@ -71,7 +74,8 @@ namespace Alnoza.Warden.Tests
                 while ((line = reader.ReadLine()) != null)
                 {
                     string command = line.ToUpperInvariant();
-                    if (command.StartsWith("EHLO") || command.StartsWith("HELO")) writer.WriteLine("250 localhost");
+                    if (command.StartsWith("EHLO") || command.StartsWith("HELO")) writer.WriteLine(RefuseLogin ? "250-localhost\r\n250 AUTH PLAIN LOGIN" : "250 localhost");
+                    else if (command.StartsWith("AUTH")) writer.WriteLine("535 5.7.8 authentication failed");
                     else if (command.StartsWith("STARTTLS")) writer.WriteLine("454 TLS not available");
                     else if (command.StartsWith("QUIT")) { writer.WriteLine("221 bye"); return; }
                     else if (command.StartsWith("DATA"))
