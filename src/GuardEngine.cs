@@ -492,7 +492,7 @@ namespace Alnoza.Warden
                     {
                         // The pause gives the service time to release the port before it is probed
                         // again.
-                        System.Threading.Thread.Sleep(1200);
+                        Thread.Sleep(1200);
                         ListenerState verify2 = RdpListener.CheckPort(RemoteDesktop.GetConfiguredPort());
                         // The lock counts as verified only when the probe actually ran and found
                         // nothing listening. An undetectable port state stays unverified.
@@ -709,11 +709,11 @@ namespace Alnoza.Warden
                 _status.DisarmVerifyDetail = "";
                 _status.State = "monitoring";
                 _status.Message = "远程桌面连接已恢复开启(检测到被人工开启)。为避免与您的手动操作冲突, 从现在起 "
-                    + suppressMin + " 分钟内不再自动关闭远程桌面(至 " + suppressUntil.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + ")。";
+                    + suppressMin + " 分钟内不再自动关闭远程桌面(至 " + suppressUntil.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ")。";
             }
 
             Log("检测到远程桌面已被人工恢复(实测: " + ls.Detail + "), 已清除临时关闭标记并同步界面状态; 为避免与管理员操作冲突, "
-                + suppressMin + " 分钟内不再自动关闭远程桌面(至 " + suppressUntil.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + ")", true);
+                + suppressMin + " 分钟内不再自动关闭远程桌面(至 " + suppressUntil.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + ")", true);
         }
 
         public void RestoreNow(string reason)
@@ -908,7 +908,7 @@ namespace Alnoza.Warden
                 {
                     _status.State = "suppressed";
                     _status.Message = "人工恢复抑制期: 您刚才手工开启了远程桌面, 为避免与您冲突, 程序在 "
-                        + _suppressUntil.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
+                        + _suppressUntil.ToString("HH:mm:ss", CultureInfo.InvariantCulture)
                         + " 之前不会自动关闭它(攻击记录仍在统计中, 抑制期结束后恢复自动防护)。";
                 }
                 else

@@ -169,7 +169,7 @@ namespace Alnoza.Warden {
                     }
                     // The value is written as DWORD 0 or 1, which is the form IsDenied and
                     // IsListenerEnabled read back through Convert.ToInt32.
-                    key.SetValue(name, (object)value, RegistryValueKind.DWord);
+                    key.SetValue(name, value, RegistryValueKind.DWord);
                     key.Close();
                     return true;
                 }
@@ -346,7 +346,7 @@ namespace Alnoza.Warden {
             }
 
             // 等待服务完成重启/停止后再实测端口, 确认远程桌面真的无法连接
-            System.Threading.Thread.Sleep(1200);
+            Thread.Sleep(1200);
             ListenerState after = RdpListener.CheckPort(GetConfiguredPort());
             // The close is verified only when the probe could actually read the port state; if the
             // state is unknown, the result is treated as unverified, not as closed.
@@ -527,7 +527,7 @@ namespace Alnoza.Warden {
                 }
 
                 // 恢复后实测一次端口是否可监听, 给出明确结论
-                System.Threading.Thread.Sleep(1200);
+                Thread.Sleep(1200);
                 ListenerState after = RdpListener.CheckPort(GetConfiguredPort());
                 // If the port state cannot be detected, nothing is added to either list, so this
                 // case neither passes nor fails the restore.

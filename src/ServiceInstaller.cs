@@ -255,7 +255,7 @@ namespace Alnoza.Warden
                     Console.WriteLine("已生成默认配置: " + ProductInfo.ConfigFile);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("提示: 初始化配置失败 -> " + ex.Message);
             }
@@ -314,7 +314,7 @@ namespace Alnoza.Warden
                     Console.WriteLine("已恢复远程桌面连接: " + rsText);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("警告: 恢复远程桌面时出错 -> " + ex.Message);
             }
