@@ -702,8 +702,7 @@ namespace Alnoza.Warden
         {
             try
             {
-                SecurityProtocolType p = ServicePointManager.SecurityProtocol;
-                return p.ToString();
+                return ServicePointManager.SecurityProtocol.ToString();
             }
             catch
             {

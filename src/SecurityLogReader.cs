@@ -56,11 +56,10 @@ namespace Alnoza.Warden
         {
             var result = new LogScanResult();
             // Wall-clock timing; ElapsedMs covers both the structured attempt and the fallback.
-            var sw = DateTime.Now;
+            var started = DateTime.Now;
             try
             {
-                var list = ScanStructured(since, filter, maxRecords, result);
-                result.Records = list;
+                result.Records = ScanStructured(since, filter, maxRecords, result);
                 result.Success = true;
             }
             catch (UnauthorizedAccessException ex)
@@ -78,8 +77,7 @@ namespace Alnoza.Warden
                 // 降级方案：旧式枚举
                 try
                 {
-                    var list = ScanLegacy(since, filter, maxRecords, result);
-                    result.Records = list;
+                    result.Records = ScanLegacy(since, filter, maxRecords, result);
                     result.Success = true;
                     // Clears Error so a successful fallback does not look like a failure; the
                     // warning remains in AppLog.
@@ -94,7 +92,7 @@ namespace Alnoza.Warden
                     AppLog.Error(result.Error);
                 }
             }
-            result.ElapsedMs = (DateTime.Now - sw).TotalMilliseconds;
+            result.ElapsedMs = (DateTime.Now - started).TotalMilliseconds;
             return result;
         }
 
