@@ -11,7 +11,7 @@ namespace Alnoza.Warden.Ui
     public static class IconFactory
     {
         private static Icon _normal;
-        private static Icon _warning;
+        private static Icon _alert;
         private static Icon _trial;
 
         private static class NativeIcon
@@ -40,11 +40,11 @@ namespace Alnoza.Warden.Ui
         {
             get
             {
-                if (_warning == null)
+                if (_alert == null)
                 {
-                    _warning = Build(Color.FromArgb(192, 57, 43), Color.White, DrawExclamation);
+                    _alert = Build(Color.FromArgb(192, 57, 43), Color.White, DrawExclamation);
                 }
-                return _warning;
+                return _alert;
             }
         }
 
