@@ -122,7 +122,7 @@ namespace Alnoza.Warden
             // 按来源 IP 与按账户聚合。
             Dictionary<string, int> sourceCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, int> userCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            // The sentinels stay unchanged only when the list is empty, which line 151 uses to
+            // The sentinels stay unchanged only when the list is empty, which the check below uses to
             // omit the time range.
             DateTime begin = DateTime.MaxValue, end = DateTime.MinValue;
             foreach (FailedLogon f in failures)

@@ -938,7 +938,7 @@ namespace Alnoza.Warden
             return ((int)Math.Ceiling(ts.TotalMinutes)) + " 分钟";
         }
 
-        /// <summary>若开太简录到整点/半点, 把当前关闭时间顺延到下一个整/半点(至少保留 minutes 分钟)。</summary>
+        /// <summary>若开启对齐到整点/半点, 把当前关闭时间顺延到下一个整/半点(至少保留 minutes 分钟)。</summary>
         private static int AlignToHalfHour(int minutes)
         {
             if (minutes <= 0) return minutes;
@@ -948,7 +948,7 @@ namespace Alnoza.Warden
             // = 900 and added = 13, so a 10-minute policy becomes 13 minutes and a 60-minute
             // policy stays 60.
             int next = ((cur / 30) + 1) * 30;  // 下一个 0 或 30 分
-            int added = next - cur;             // 加上几分钟才迂司整/半点
+            int added = next - cur;             // 加上几分钟才到整/半点
             if (added <= 0) added += 30;
             // Alignment only ever lengthens the lock and never shortens it below the configured
             // duration.
