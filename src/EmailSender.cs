@@ -122,8 +122,8 @@ namespace Alnoza.Warden
             // 按来源 IP 与按账户聚合。
             Dictionary<string, int> sourceCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, int> userCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            // The sentinels stay unchanged only when the list is empty, which the check below uses to
-            // omit the time range.
+            // The sentinels stay unchanged only when the list is empty, which the check below uses
+            // to omit the time range.
             DateTime begin = DateTime.MaxValue, end = DateTime.MinValue;
             foreach (FailedLogon f in failures)
             {
